@@ -446,7 +446,7 @@ namespace MycopunkMissionLog
                 catch { }
                 c.Add(Clean(name)); c.Add(Clean(character));
                 c.Add(DpsText(dps, p.OwnerClientId, out kills, out estimated));
-                // The estimated column gets 1 when the parse reports exact and 0 otherwise.
+                // The estimated column gets 0 when the parse reports exact and 1 otherwise.
                 c.Add(kills); c.Add(estimated);
             }
             for (; written < Mates; written++)
@@ -518,7 +518,7 @@ namespace MycopunkMissionLog
                 out killCount, out exact))
             {
                 kills = killCount.ToString(CultureInfo.InvariantCulture);
-                estimated = exact ? "1" : "0";
+                estimated = exact ? "0" : "1";
                 return Num(value, "0");
             }
             return "";
