@@ -367,7 +367,7 @@ namespace MycopunkMissionLog
                     "mate" + i + "_max_dps", "mate" + i + "_kills", "mate" + i + "_estimated" });
             h.AddRange(new[] { "frames", "fps_avg", "fps_1pct_low", "worst_ms",
                 "over25ms", "over50ms", "over100ms", "gen2_gc" });
-            return string.Join("\t", h.ToArray());
+            return string.Join("\t", h);
         }
 
         /// <summary>
@@ -414,7 +414,7 @@ namespace MycopunkMissionLog
                 if (p == null) return new[] { "", "", "", "" };
                 // Character, then gear slots 0, 1 and 3 for the weapon1, weapon2 and grenade
                 // columns.
-                return new[] { p.Character != null ? ((Dude)p.Character).APIName : "",
+                return new[] { p.Character != null ? p.Character.APIName : "",
                     GearName(p, 0), GearName(p, 1), GearName(p, 3) };
             }, 4);
 
@@ -442,7 +442,7 @@ namespace MycopunkMissionLog
                 string name = "", character = "";
                 // Name and character fall back to blank if the info lookup throws.
                 try { var info = p.GetPlayerInfo(); name = info.name;
-                    character = info.character != null ? ((Dude)info.character).APIName : ""; }
+                    character = info.character != null ? info.character.APIName : ""; }
                 catch { }
                 c.Add(Clean(name)); c.Add(Clean(character));
                 c.Add(DpsText(dps, p.OwnerClientId, out kills, out estimated));
@@ -465,7 +465,7 @@ namespace MycopunkMissionLog
             // Cleaning every cell turns nulls into empty strings and tabs or line breaks into
             // spaces, so no value can add a column or split the row.
             for (int i = 0; i < c.Count; i++) c[i] = Clean(c[i]);
-            return string.Join("\t", c.ToArray());
+            return string.Join("\t", c);
         }
 
         private static void AddStats(List<string> c, MissionManager manager, bool finalized)
@@ -543,7 +543,7 @@ namespace MycopunkMissionLog
             var gear = player.Gear;
             // A missing gear array, a short array or an empty slot yields a blank.
             if (gear == null || index >= gear.Length || gear[index] == null) return "";
-            var info = ((IUpgradable)gear[index]).Info;
+            var info = gear[index].Info;
             return info != null ? info.APIName : "";
         }
 

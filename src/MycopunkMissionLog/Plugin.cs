@@ -32,7 +32,7 @@ namespace MycopunkMissionLog
             Log = Logger;
             _harmony = new Harmony(Guid);
             MissionRecorder.Setup(_harmony);
-            MycopunkShared.Hotkeys.ReportConflicts(this);
+            Hotkeys.ReportConflicts(this);
             Log.LogInfo(Name + " " + Version + " loaded. Rows go to " + MissionRecorder.FilePath);
         }
 
