@@ -202,11 +202,11 @@ namespace MycopunkMissionLog
             private static void Postfix(MissionManager __instance) { OnStarted(__instance); }
         }
 
-        private static void OnStarted(MissionManager __instance)
+        private static void OnStarted(MissionManager manager)
         {
             // Only the current singleton manager starts a recording; starting again while active
             // resets the baselines and discards frames gathered so far.
-            if (__instance != MissionManager.Instance) return;
+            if (manager != MissionManager.Instance) return;
             _active = true;
             _outcome = null;
             _startLocal = DateTime.Now;
@@ -244,12 +244,12 @@ namespace MycopunkMissionLog
             private static void Postfix(MissionManager __instance) { OnFinalized(__instance); }
         }
 
-        private static void OnFinalized(MissionManager __instance)
+        private static void OnFinalized(MissionManager manager)
         {
             // A finalized mission takes the noted outcome, or unknown when neither outcome hook
             // fired.
-            if (!_active || __instance != MissionManager.Instance) return;
-            Finish(__instance, _outcome ?? "unknown", true);
+            if (!_active || manager != MissionManager.Instance) return;
+            Finish(manager, _outcome ?? "unknown", true);
         }
 
         [HarmonyPatch(typeof(MissionManager), "OnDestroy")]
@@ -260,13 +260,13 @@ namespace MycopunkMissionLog
             private static void Prefix(MissionManager __instance) { OnDestroyed(__instance); }
         }
 
-        private static void OnDestroyed(MissionManager __instance)
+        private static void OnDestroyed(MissionManager manager)
         {
             // Destruction before finalization writes a left row with finalized false; after
             // finalization _active is already false, so no second row is written. Priority.First
             // runs this ahead of other prefixes on the same method.
-            if (!_active || __instance != MissionManager.Instance) return;
-            Finish(__instance, "left", false);
+            if (!_active || manager != MissionManager.Instance) return;
+            Finish(manager, "left", false);
         }
 
         private static void Finish(MissionManager manager, string outcome, bool finalized)
