@@ -284,7 +284,7 @@ namespace MycopunkMissionLog
             try
             {
                 var players = PlayersField != null ? PlayersField.GetValue(null) as IEnumerable : null;
-                if (players != null) foreach (var o in players) { var p = o as Player; if (p != null && p != null) list.Add(p); }
+                if (players != null) foreach (var o in players) { var p = o as Player; if (p != null) list.Add(p); }
             }
             catch { }
             return list;
